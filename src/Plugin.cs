@@ -229,7 +229,7 @@ namespace TorraTix
             harmony?.UnpatchSelf();
             PhotonNetwork.NetworkingClient.EventReceived -= OnNetworkEvent;
             foreach (var freeze in Resources.FindObjectsOfTypeAll<PlayerFreeze>()) freeze.Release();
-            foreach (var replacement in Resources.FindObjectsOfTypeAll<Replacement>()) replacement.Cleanup();
+            foreach (var replacement in Resources.FindObjectsOfTypeAll<Replacement>()) { replacement.Cleanup(); Destroy(replacement); }
             foreach (var voice in Resources.FindObjectsOfTypeAll<HeadmanVoice>()) voice.Stop();
             if (VoiceClip) Destroy(VoiceClip);
             // The asset is disposed last, after every Replacement that may use it has been cleaned

@@ -69,6 +69,7 @@ namespace TorraTix.Tests
         {
             try { if (Manager) { UnityEngine.Object.Destroy(Manager); Simulation.Frame(Step); } }
             finally { PhotonNetwork.InRoom = false; Console.SetOut(console); }
+            Assert.DoesNotContain("[Exception]", Log);
         }
     }
 

@@ -24,8 +24,10 @@ namespace TorraTix.Tests
             Assert.Equal(s.Plugin.Height.Value, s.Skin.bounds.size.y, 2);
             Assert.Equal(90f, s.Model.eulerAngles.y, 0);
             s.Plugin.Yaw.Value = 30;
+            s.Plugin.VerticalOffset.Value = 0.5f;
             s.Run(0.5f);
             Assert.Equal(120f, s.Model.eulerAngles.y, 0);
+            Assert.Equal(GameLevel.FloorY + 0.5f, s.Skin.bounds.min.y, 3);
         }
 
         [Fact]

@@ -127,11 +127,19 @@ namespace TorraTix.Tests
         static void Text(BinaryWriter w, string s) { var b = System.Text.Encoding.UTF8.GetBytes(s); w.Write(b.Length); w.Write(b); }
         static void Vec(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
 
-        public byte[] Hmr()
+        /// <summary>A file of the format: its magic, the body, then any trailing bytes.</summary>
+        static byte[] Write(string magic, byte[] tail, Action<BinaryWriter> body)
         {
             var m = new MemoryStream();
             var w = new BinaryWriter(m);
-            w.Write(System.Text.Encoding.ASCII.GetBytes(Magic));
+            w.Write(System.Text.Encoding.ASCII.GetBytes(magic));
+            body(w);
+            w.Write(tail);
+            return m.ToArray();
+        }
+
+        public byte[] Hmr() => Write(Magic, Tail, w =>
+        {
             w.Write(Parts.Count);
             foreach (var p in Parts)
             {
@@ -151,15 +159,10 @@ namespace TorraTix.Tests
                         w.Write(r.x); w.Write(r.y); w.Write(r.z); w.Write(r.w); Vec(w, c.Offsets[f][j]);
                     }
             }
-            w.Write(Tail);
-            return m.ToArray();
-        }
+        });
 
-        public byte[] Skin()
+        public byte[] Skin() => Write(SkinMagic, SkinTail, w =>
         {
-            var m = new MemoryStream();
-            var w = new BinaryWriter(m);
-            w.Write(System.Text.Encoding.ASCII.GetBytes(SkinMagic));
             w.Write(Weights.Length);
             foreach (var b in Weights)
             {
@@ -168,9 +171,7 @@ namespace TorraTix.Tests
             }
             w.Write(Soles.Length);
             foreach (int s in Soles) w.Write(s);
-            w.Write(SkinTail);
-            return m.ToArray();
-        }
+        });
 
         /// <summary>Loads this spec from a folder of its own, beside the shipped texture.</summary>
         public CharacterAsset Load()

@@ -168,7 +168,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine { routine = routine };
-            if (Simulation.Advance(this, c)) coroutines.Add(c);
+            if (Simulation.Advance(c)) coroutines.Add(c);
             return c;
         }
     }
@@ -183,6 +183,10 @@ namespace UnityEngine
     {
         internal static readonly List<Object> pending = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
+        static int Order(Type type) =>
+            orders.TryGetValue(type, out int order) ? order : orders[type] = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
         static MethodInfo Find(Type type, string message)
         {
@@ -218,7 +222,7 @@ namespace UnityEngine
             foreach (var child in go.transform.children.ToArray()) if (child.gameObject.activeSelf) Activation(child.gameObject, active);
         }
 
-        internal static bool Advance(MonoBehaviour owner, Coroutine c)
+        internal static bool Advance(Coroutine c)
         {
             if (c.waiting is AsyncOperation op && !op.isDone) return true;
             try
@@ -243,7 +247,7 @@ namespace UnityEngine
             Time.time += dt;
             Time.unscaledTime += dt;
             var list = Object.live.OfType<MonoBehaviour>().Where(b => b.awoken)
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ThenBy(b => b.GetInstanceID()).ToList();
+                .OrderBy(b => Order(b.GetType())).ThenBy(b => b.GetInstanceID()).ToList();
             foreach (var b in list) if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             Each(list, "FixedUpdate");
             Physics.Step(dt);
@@ -251,7 +255,7 @@ namespace UnityEngine
             foreach (var agent in Resources.FindObjectsOfTypeAll<AI.NavMeshAgent>()) agent.Step(dt);
             foreach (var b in list)
                 foreach (var c in b.coroutines.ToArray())
-                    if (!b.isActiveAndEnabled || !Advance(b, c)) b.coroutines.Remove(c);
+                    if (!b.isActiveAndEnabled || !Advance(c)) b.coroutines.Remove(c);
             Each(list, "LateUpdate");
             foreach (var source in Resources.FindObjectsOfTypeAll<AudioSource>()) source.Step(dt);
             Flush();

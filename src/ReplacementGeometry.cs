@@ -1,8 +1,4 @@
-using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
-#if UNITY_5_3_OR_NEWER
-#endif
 
 namespace TorraTix
 {

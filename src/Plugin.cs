@@ -170,10 +170,10 @@ namespace TorraTix
             // Damage is applied before the room check so that singleplayer gets it too.
             replacement.DealCaptureDamage(target);
             if (!PhotonNetwork.InRoom) return;
-            var viewId = replacement.GetAnimationView();
-            if (!viewId || !target.photonView) return;
+            var view = replacement.GetAnimationView();
+            if (!view || !target.photonView) return;
             PhotonNetwork.RaiseEvent(CaptureEventCode,
-                new object[] { CaptureMessage, viewId.ViewID, target.photonView.ViewID, seconds,
+                new object[] { CaptureMessage, view.ViewID, target.photonView.ViewID, seconds,
                     nextCaptureToken },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         }
@@ -185,11 +185,11 @@ namespace TorraTix
             // or to a capture that has already ended.
             if (!replacement.FinishCapture(target, token, velocity)) return;
             replacement.ThrowAsBall(target, velocity);
-            var viewId = replacement.GetAnimationView();
+            var view = replacement.GetAnimationView();
             // The target may have been destroyed during the freeze, so it is checked again here.
-            if (!PhotonNetwork.InRoom || !viewId || !target || !target.photonView) return;
+            if (!PhotonNetwork.InRoom || !view || !target || !target.photonView) return;
             PhotonNetwork.RaiseEvent(CaptureEventCode,
-                new object[] { FinishMessage, viewId.ViewID, target.photonView.ViewID, token,
+                new object[] { FinishMessage, view.ViewID, target.photonView.ViewID, token,
                     velocity.x, velocity.y, velocity.z },
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         }

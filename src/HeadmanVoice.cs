@@ -30,7 +30,7 @@ internal sealed class HeadmanVoice : MonoBehaviour {
         voice.Register(controller.AnimationSystem, "ChaseBegin", "ChaseBeginGlobal", "ChaseBeginToChase", "ChaseToIdle",
             "ChaseLoop", "ChaseLoop2", "TeethChatter", "MoveLong", "MoveShort", "BiteStart", "BiteEnd", "Spawn",
             "Despawn", "Hurt");
-        Plugin.Instance?.ReportReady("Custom MP3 registered for " + voice.sounds.Count + " Headman voice cues.");
+        Plugin.Instance?.ReportInfo("Custom MP3 registered for " + voice.sounds.Count + " Headman voice cues.");
     }
 
     internal static void EnsureCutscene(EnemyHeadCatchCutscene cutscene) {
@@ -105,7 +105,7 @@ internal sealed class HeadmanVoice : MonoBehaviour {
             autoStarted = source.isPlaying;
             // First output report comes 3 s after a start, then every 15 s.
             nextDiagnostic = Time.unscaledTime + 3f;
-            Plugin.Instance.ReportReady("Custom voice started: playing=" + source.isPlaying +
+            Plugin.Instance.ReportInfo("Custom voice started: playing=" + source.isPlaying +
                 ", active=" + source.gameObject.activeInHierarchy + ", gain=" + gainFilter.Gain +
                 ", volume=" + source.volume + ", clipState=" + source.clip.loadState +
                 ", source=" + source.transform.position);
@@ -125,7 +125,7 @@ internal sealed class HeadmanVoice : MonoBehaviour {
         // flag.
         if (!autoStarted && Plugin.Instance.VoiceClip && anchor && anchor.gameObject.activeInHierarchy) Play();
         if (source.isPlaying && Time.unscaledTime >= nextDiagnostic) {
-            Plugin.Instance.ReportReady("Custom voice output: time=" + source.time.ToString("F1") +
+            Plugin.Instance.ReportInfo("Custom voice output: time=" + source.time.ToString("F1") +
                 ", peak=" + gainFilter.Peak.ToString("F4") + ", rms=" + gainFilter.Rms.ToString("F4") +
                 ", distanceToListener=" + (Camera.main ? Vector3.Distance(source.transform.position,
                     Camera.main.transform.position).ToString("F1") : "unknown"));

@@ -136,7 +136,7 @@ namespace TorraTix
                 controller.gameObject.AddComponent<Replacement>();
         }
         internal void Report(Exception error) { Logger.LogError(error); }
-        internal void ReportReady(string message) { Logger.LogInfo(message); }
+        internal void ReportInfo(string message) { Logger.LogInfo(message); }
         private IEnumerator LoadVoice()
         {
             var path = Path.Combine(Path.GetDirectoryName(Info.Location), "custom_voice.mp3");

@@ -206,14 +206,12 @@ namespace TorraTix
                         continue;
                     }
                     Vector3 lateral = offset - dent.Normal * along;
-                    // This holds the squared lateral distance, which is what IndentKernel.Depth
-                    // and the slope formula below take.
-                    float distance = lateral.sqrMagnitude;
-                    float push = IndentKernel.Depth(distance, radius, depth) * dent.Amount * mask[index];
+                    float squaredDistance = lateral.sqrMagnitude;
+                    float push = IndentKernel.Depth(squaredDistance, radius, depth) * dent.Amount * mask[index];
                     if (push <= 0f) continue;
                     displacement -= dent.Normal * push;
                     // d/dr(1 - (r/R)^2)^2 = 4(1 - (r/R)^2) r / R^2
-                    float derivative = 4f * depth * (1f - distance / (radius * radius))
+                    float derivative = 4f * depth * (1f - squaredDistance / (radius * radius))
                         / (radius * radius) * dent.Amount * mask[index];
                     // Tilting the normal along the lateral offset follows the slope of the dent's
                     // falloff.

@@ -70,10 +70,10 @@ internal sealed class MotionTracker {
         if (holdFacing) return;
         float headingX = useSteering ? steeringX : vx;
         float headingZ = useSteering ? steeringZ : vz;
-        float distance = (x - faceX) * (x - faceX) + (z - faceZ) * (z - faceZ);
+        float squaredDistance = (x - faceX) * (x - faceX) + (z - faceZ) * (z - faceZ);
         // 0.0324 is 0.18²: heading must exceed the walking speed. Without steering, the position
         // must also have moved 0.1 since the last accepted facing.
-        if (headingX * headingX + headingZ * headingZ > 0.0324f && (useSteering || distance >= 0.01f)) {
+        if (headingX * headingX + headingZ * headingZ > 0.0324f && (useSteering || squaredDistance >= 0.01f)) {
             float candidate = (float)(Math.Atan2(headingX, headingZ) * 180.0 / Math.PI);
             // Wraps the difference into [-180, 180).
             float change = ((candidate - pendingYaw + 540f) % 360f) - 180f;

@@ -46,11 +46,11 @@ namespace TorraTix
             foreach (var bone in bones)
             {
                 var joint = bone.Joint; if (!joint || !joint.parent) continue;
-                var point = joint.parent.TransformPoint(bone.Bind + bone.Probe); var speed = point - bone.Previous;
+                var point = joint.parent.TransformPoint(bone.Bind + bone.Probe); var movement = point - bone.Previous;
                 // The first frame after a reset, or a jump over 1 unit in one frame, only records
                 // the point, so no velocity spike follows.
-                if (!bone.Initialized || speed.sqrMagnitude > 1f) { bone.Reset(); bone.Previous = point; bone.Initialized = true; continue; }
-                var velocity = speed / dt; var acceleration = (velocity - bone.Velocity) / dt;
+                if (!bone.Initialized || movement.sqrMagnitude > 1f) { bone.Reset(); bone.Previous = point; bone.Initialized = true; continue; }
+                var velocity = movement / dt; var acceleration = (velocity - bone.Velocity) / dt;
                 bone.Previous = point; bone.Velocity = velocity;
                 // Low-pass filter: at 60 fps the blend factor is 1 - exp(-0.233), about 0.21.
                 bone.Acceleration = Vector3.Lerp(bone.Acceleration, Vector3.ClampMagnitude(acceleration, 30f), 1f - Mathf.Exp(-dt * 14f));

@@ -90,11 +90,10 @@ public sealed class PlayerController : MonoBehaviour
     public Rigidbody rb;
     public float overrideSpeed = 1f, overrideSpeedTimer;
     void Awake() { instance = this; }
-    void Update() { overrideSpeedTimer = Math.Max(0, overrideSpeedTimer - Time.deltaTime); }
     public void OverrideSpeed(float speed, float time, float easing) { overrideSpeed = speed; overrideSpeedTimer = time; }
 }
 
-/// <summary>The player's ball form: a body of its own that a force pushes, for at least its timers.</summary>
+/// <summary>The player's ball form: a body of its own that a force pushes; it keeps the times it is given.</summary>
 public sealed class PlayerTumble : MonoBehaviour
 {
     public Rigidbody rb;
@@ -104,11 +103,6 @@ public sealed class PlayerTumble : MonoBehaviour
     public void TumbleOverrideTime(float time) { overrideTimer = time; }
     public void TumbleStunTime(float time) { stunTimer = time; }
     public void TumbleForce(Vector3 force) { rb.AddForce(force); }
-    void Update()
-    {
-        overrideTimer = Math.Max(0, overrideTimer - Time.deltaTime);
-        stunTimer = Math.Max(0, stunTimer - Time.deltaTime);
-    }
 }
 
 public sealed class PlayerTrigger : MonoBehaviour
@@ -170,7 +164,6 @@ public sealed class Enemy : MonoBehaviour
     {
         FreezeTimer = Math.Max(0, FreezeTimer - Time.deltaTime);
         StunTimer = Math.Max(0, StunTimer - Time.deltaTime);
-        ChaseTimer = Math.Max(0, ChaseTimer - Time.deltaTime);
         var agent = NavMeshAgent ? NavMeshAgent.Agent : null;
         if (!agent) return;
         if (FreezeTimer > 0 || IsStunned()) agent.SetDestination(agent.transform.position);
